@@ -1,0 +1,15 @@
+using NSpring.Logging;
+
+namespace TFTPUtil
+{
+	#region Delegates
+
+	/// <summary>
+	/// All three handlers follow the standard sender plus EventArgs pattern, so they can be used
+	/// directly as event types.
+	/// </summary>
+	public delegate void TFTPServerEventHandler (object sender, TFTPServerEventArgs e);
+	public delegate void TFTPServerProcessEventHandler (object sender, TFTPServerProcessEventArgs e);
+	public delegate void TFTPServerTransferEventHandler (object sender, TFTPServerTransferEventArgs e);
+	#endregion
+}
