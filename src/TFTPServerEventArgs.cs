@@ -1,3 +1,4 @@
+using System;
 using NSpring.Logging;
 
 namespace TFTPUtil
@@ -12,4 +13,19 @@ namespace TFTPUtil
 	public delegate void TFTPServerProcessEventHandler (object sender, TFTPServerProcessEventArgs e);
 	public delegate void TFTPServerTransferEventHandler (object sender, TFTPServerTransferEventArgs e);
 	#endregion
+
+	public class TFTPServerEventArgs : EventArgs
+	{
+		string DisplayString;
+		///<param name="EventString">String passed.</param>
+		public TFTPServerEventArgs(string EventString):base()
+		{
+			DisplayString = EventString;
+		}
+
+		public string EventString
+		{
+			get{return DisplayString;}
+		}
+	}
 }
