@@ -223,6 +223,10 @@ namespace TFTPUtil
             {
                 // Ignore
             }
+            catch (SocketException)
+            {
+                // Ignore
+            }
             
             CurrStates.Clear();
 
@@ -254,6 +258,11 @@ namespace TFTPUtil
             catch (ObjectDisposedException e)
             {
                 AddMsg(Level.Verbose, "Caught socket object disposed exception");
+                AddMsg(Level.Debug, "Socket exception: " + e.Message);
+            }
+            catch (SocketException e)
+            {
+                mySocket.Close(); // Shutdown of an unconnected socket throws on Linux; close it all the same
                 AddMsg(Level.Debug, "Socket exception: " + e.Message);
             }
 
@@ -422,7 +431,7 @@ namespace TFTPUtil
 
 
 
-                if (recved)
+                if (recved && Loop)
                 {
                     IPEndPoint remoteIPEndPoint = (IPEndPoint)remote;
                     AddMsg(Level.Verbose, "Received datagram from " + remoteIPEndPoint.Address.ToString() + ":" + remoteIPEndPoint.Port.ToString());

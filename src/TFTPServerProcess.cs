@@ -147,6 +147,10 @@ namespace TFTPUtil
 				this.AddMsg(NSpring.Logging.Level.Verbose,"Caught socket object disposed exception in " + reflMethod.Name);
 				this.AddMsg(NSpring.Logging.Level.Debug, "Socket exception: " + e.Message + "\n" + e.StackTrace);		
 			}
+			catch (System.Net.Sockets.SocketException e)
+			{
+				this.AddMsg(NSpring.Logging.Level.Debug, "Socket exception: " + e.Message);
+			}
 			lock(CurrStatesLock)
 			{
 				if(State != null)
@@ -178,6 +182,10 @@ namespace TFTPUtil
 					this.AddMsg(NSpring.Logging.Level.Verbose,"Caught socket object disposed exception in " + reflMethod.Name);
 					this.AddMsg(NSpring.Logging.Level.Debug, "Socket exception: " + e.Message + "\n" + e.StackTrace);
 		
+				}
+				catch (System.Net.Sockets.SocketException)
+				{
+					// Ignore
 				}
 				
 			}	
@@ -225,6 +233,10 @@ namespace TFTPUtil
 					this.AddMsg(NSpring.Logging.Level.Debug, ident.ToString() + ": Handled " + reflMethod.Name + " socket exception at: " + e.StackTrace);
 					Loop = false;
 				}
+			}
+			catch (ThreadInterruptedException)
+			{
+				// CheckStates interrupts a process that stopped listening; its thread just ends
 			}
 
 		}
@@ -319,7 +331,7 @@ namespace TFTPUtil
 					}
 				}
                 
-				if(receivedPacket)
+				if(receivedPacket && Loop)
 				{
 					IPEndPoint RemoteIPEndPoint = (IPEndPoint)RemoteEndPoint;
 					this.AddMsg(NSpring.Logging.Level.Verbose,"Received datagram from " + RemoteIPEndPoint.Address.ToString() + ":" + RemoteIPEndPoint.Port);

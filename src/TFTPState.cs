@@ -297,7 +297,7 @@ namespace TFTPUtil
 			// The trailing separator keeps a sibling folder with the same prefix, such as "files2"
 			// next to "files", from passing the StartsWith test.
 			string BaseFolder = System.IO.Path.GetFullPath(Path).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
-			string FullName = System.IO.Path.GetFullPath(Path+"\\"+RecvFilename);
+			string FullName = System.IO.Path.GetFullPath(Path+System.IO.Path.DirectorySeparatorChar+RecvFilename);
 			// Checked after GetFullPath resolves every ".." segment, so it also catches sequences
 			// the regex did not remove.
 			if (!FullName.StartsWith(BaseFolder, StringComparison.OrdinalIgnoreCase))
