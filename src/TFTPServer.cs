@@ -318,7 +318,7 @@ namespace TFTPUtil
             {
                 Loop = false;
 
-                if (e.ErrorCode == 10048)
+                if (e.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
                     AddMsg(Level.Exception, "Unable to start listening on " + myEndpoint.Address.ToString() +
                                             " port " + myEndpoint.Port.ToString() +
@@ -528,9 +528,9 @@ namespace TFTPUtil
                         {
                             lock (CurrStatesLock)
                             {
+                                state.process.TFTPServerProcessEvent += new TFTPServerProcessEventHandler(TFTPProcessEventListener);
                                 state.process.ProcessDatagram(ReceivedBytes, NumBytesReceived, RemoteEndPoint);
                                 OnTFTPServerTransferEvent(new TFTPServerTransferEventArgs(state.process));
-                                state.process.TFTPServerProcessEvent += new TFTPServerProcessEventHandler(TFTPProcessEventListener);
                             }
 
                             i = 10;
@@ -1027,6 +1027,8 @@ namespace TFTPUtil
                                 AddMsg(Level.Debug, "Someone tried changing the logger to some type we don't know: " + value[0]);
                                 break;
                         }
+
+                        logger.Level = LogLevel;
 
                         // Verify the logger is still opened 
                         if (!logger.IsOpen)

@@ -220,7 +220,7 @@ namespace TFTPUtil
 			{
 				Loop = false;
 				
-				if(e.ErrorCode == 10048)	//address already in use
+				if(e.SocketErrorCode == SocketError.AddressAlreadyInUse)	//address already in use
 				{
 					this.AddMsg(NSpring.Logging.Level.Exception, "Unable to start listening on " + myEndpoint.Address.ToString() + " port " + myEndpoint.Port.ToString() + ". There maybe another service listening on that port.");
 
@@ -470,19 +470,27 @@ namespace TFTPUtil
 							else
 							{
 								this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending unknown error generated in RRQ to " + EndPointString);
-								State.ErrorOccurred = true;
-								State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
+								if(State != null)
+								{
+									State.ErrorOccurred = true;
+									State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
+								}
 								this.SendUnknownError(RemoteEndPoint);
-								State.Close();
+								if(State != null)
+									State.Close();
 							}
 						}
 						else
 						{
 							this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending unknown error generated in RRQ to " + EndPointString);
-							State.ErrorOccurred = true;
-							State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
+							if(State != null)
+							{
+								State.ErrorOccurred = true;
+								State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
+							}
 							this.SendUnknownError(RemoteEndPoint);
-							State.Close();
+							if(State != null)
+								State.Close();
 						}
 					}
 					break;
@@ -538,16 +546,22 @@ namespace TFTPUtil
 							else
 							{
 								this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending unknown error generated in WRQ to " + EndPointString);
-								State.ErrorOccurred = true;
-								State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
+								if(State != null)
+								{
+									State.ErrorOccurred = true;
+									State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
+								}
 								this.SendUnknownError(RemoteEndPoint);
 							}
 						}
 						else
 						{
 							this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending unknown error generated in WRQ to " + EndPointString);
-							State.ErrorOccurred = true;
-							State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
+							if(State != null)
+							{
+								State.ErrorOccurred = true;
+								State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
+							}
 							this.SendUnknownError(RemoteEndPoint);
 						}
 
@@ -595,6 +609,7 @@ namespace TFTPUtil
 								{
 									if(NumBytesReceived-4 < State.BlockSize)
 									{
+										State.Close();
 										long RxSeconds = (State.StopTransferTicks-State.StartTransferTicks)/10000000;
 										long RxBytesPerSecond;
 										if(RxSeconds > 0)
@@ -602,7 +617,6 @@ namespace TFTPUtil
 										else
 											RxBytesPerSecond = State.Filesize;
 										this.AddMsg(NSpring.Logging.Level.Info, "Successfully received file " + State.Filename + " (" + State.Filesize + " bytes) " + "from " + State.RemoteIPAddress + " in " + RxSeconds + " seconds (" + RxBytesPerSecond +  " bytes/sec).");
-										State.Close();
 										this.StopListener();
 									}
 								}
@@ -935,6 +949,10 @@ namespace TFTPUtil
 						{
 							case TFTPOptions.tsize:
 								this.AddMsg(NSpring.Logging.Level.Verbose, "Found tsize option");
+								if(!this.ClientMode && State.TransferType == "write")
+								{
+									State.FileLength = Convert.ToInt32(FoundOptions[counter+1]);
+								}
 								if(State.Filesize <= 0)
 									break;
 								State.TransferSizeOption = true;
@@ -950,10 +968,6 @@ namespace TFTPUtil
 									outbuffer.Add(temp);
 								}
 								outbuffer.Add(Convert.ToByte(0));
-								if(!this.ClientMode && State.TransferType == "write")
-								{
-									State.FileLength = Convert.ToInt32(FoundOptions[counter+1]);
-								}
 								this.AddMsg(NSpring.Logging.Level.Debug, "sending tsize = " + State.Filesize);
 								this.AddMsg(NSpring.Logging.Level.Debug, "Setup tsize reponse");
 								SuccessfullOptions = true;
