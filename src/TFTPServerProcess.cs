@@ -739,11 +739,11 @@ namespace TFTPUtil
 					//RFC2347
 
 					string[] FoundOptions = this.FindOptions(ReceivedBytes, NumBytesReceived);
-					if(this.AllowOptions == true && FoundOptions.Length > 2)
+					if(this.AllowOptions == true && FoundOptions.Length > 0)
 					{
 						try
 						{
-							for(int counter = 2; counter<FoundOptions.Length; counter++, counter++)
+							for(int counter = 0; counter<FoundOptions.Length; counter++, counter++)
 							{
 								switch(FoundOptions[counter].ToLower())
 								{
@@ -1136,8 +1136,8 @@ namespace TFTPUtil
 				Buffer.Add(Convert.ToByte(0));
 			}
 			this.AddMsg(NSpring.Logging.Level.Info, "Sending get request for file " + Filename + " to " + Host + ":" + Port);
-			this.Send(RemoteEndPoint, (byte[])Buffer.ToArray(typeof(byte)));
 			State = this.CreateNewState(RemoteEndPoint, 2, Filename, "octet", TransferSize);
+			this.Send(RemoteEndPoint, (byte[])Buffer.ToArray(typeof(byte)));
 		}
 
 		public void PutFile(string Host, int Port, string Filename, bool Filesize, int Timeout, int TransferSize)
@@ -1147,7 +1147,7 @@ namespace TFTPUtil
 			//only send files that exist
 			if(UploadFileInfo.Exists)
 			{	//ok find the base name and full path
-				int StartOfBaseName = Filename.LastIndexOf('\\');
+				int StartOfBaseName = Filename.LastIndexOf(Path.DirectorySeparatorChar);
 				if(StartOfBaseName >= 0)
 				{
 					this.FullPath = Filename.Substring(0, StartOfBaseName);
@@ -1231,8 +1231,8 @@ namespace TFTPUtil
 				}
 				UploadFileInfo = null;
 				this.AddMsg(NSpring.Logging.Level.Info, "Sending put request for file " + BaseName + " to " + Host  );
-				this.Send(RemoteEndPoint, (byte[])Buffer.ToArray(typeof(byte)));
 				State = this.CreateNewState(RemoteEndPoint, 1, BaseName, "octet", TransferSize);
+				this.Send(RemoteEndPoint, (byte[])Buffer.ToArray(typeof(byte)));
 				return;
 			}
 			this.AddMsg(NSpring.Logging.Level.Info, "File " + Filename.ToString() + " does not exist.");

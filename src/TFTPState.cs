@@ -141,10 +141,6 @@ namespace TFTPUtil
 			ResendIntervalSeconds = vResendTime;
 			Timeout = vTimeout;
 			ClientMode = vClientMode;
-			// A client sending a write expects the first data block to be numbered 1, so the
-			// expected low byte starts at 1 instead of 0.
-			if (vClientMode && vOpcode == 2)
-				BlockIDByte2 = 1;
 			// The block size is only recorded for clients; the getter still returns 512 until
 			// BlocksizeOptionACK is set.
 			if (ClientMode)
