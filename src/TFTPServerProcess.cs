@@ -660,7 +660,7 @@ namespace TFTPUtil
 
 				case GlobTFTPop.ACK:
 					this.AddMsg(NSpring.Logging.Level.Verbose,"Processing ACK for block " + ReceivedBytes[3] + " from " + EndPointString);
-					if(ExistingState == true)
+					if(ExistingState == true && !State.ErrorOccurred)
 					{
 						lock(CurrStatesLock)
 						{

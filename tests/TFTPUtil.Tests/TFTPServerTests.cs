@@ -113,8 +113,12 @@ namespace TFTPUtil.Tests
                 byte[] content = served.AddFile("small.txt", 100);
                 File.WriteAllText(Path.Combine(served.Folder, "..", "outside.txt"), "secret");
 
-                peer.Send(TftpPeer.Request(1, "missing.txt", "octet"), served.Port);
+                // With an option the OACK comes first; the client's ACK of it must not end the program.
+                peer.Send(TftpPeer.Request(1, "missing.txt", "octet", "blksize", "512"), served.Port);
+                Assert.Equal(6, peer.Receive()[1]);
+                peer.Udp.Send(new byte[] { 0, 4, 0, 0 }, 4, peer.LastFrom);
                 Assert.Equal(1, TftpPeer.ErrorCode(peer.Receive()));
+                Assert.Equal(5, TftpPeer.ErrorCode(peer.Receive()));
                 peer.Send(TftpPeer.Request(1, "../outside.txt", "octet"), served.Port);
                 Assert.Equal(2, TftpPeer.ErrorCode(peer.Receive()));
                 peer.Send(new byte[] { 0, 9, 0, 0 }, served.Port);
