@@ -36,8 +36,9 @@ namespace TFTPUtil.Tests
                 byte[] content = new byte[1300];
                 new System.Random(7).NextBytes(content);
                 Assert.Equal(0, peer.Upload(served.Port, "up.dat", content));
-                TftpPeer.WaitFor(() => File.Exists(Path.Combine(served.Folder, "up.dat")) && new FileInfo(Path.Combine(served.Folder, "up.dat")).Length == 1300);
+                TftpPeer.WaitFor(() => served.HasEvent("Successfully received file up.dat"));
                 Assert.Equal(content, File.ReadAllBytes(Path.Combine(served.Folder, "up.dat")));
+                Assert.Contains(served.Events, e => e.StartsWith("Successfully received file up.dat (1300 bytes) from 127.0.0.1 in 0 seconds"));
 
                 byte[] old = served.AddFile("kept.dat", 100);
                 Assert.NotEqual(0, peer.Upload(served.Port, "kept.dat", content));
@@ -174,15 +175,20 @@ namespace TFTPUtil.Tests
             using (ServedFolder served = new ServedFolder(display: "Info"))
             using (TftpPeer peer = new TftpPeer())
             {
-                served.AddFile("bin1300.dat", 1300);
-                peer.Download(served.Port, "bin1300.dat");
-                TftpPeer.WaitFor(() => served.HasEvent("Successfully sent file bin1300.dat (1300 bytes)"));
-                Assert.True(served.HasEvent("Successfully sent file bin1300.dat (1300 bytes)"));
+                served.AddFile("small.txt", 100);
+                peer.Download(served.Port, "small.txt");
+                TftpPeer.WaitFor(() => served.HasEvent("Successfully sent file small.txt (100 bytes)"));
+                Assert.True(served.HasEvent("Successfully sent file small.txt (100 bytes)"));
                 Assert.False(served.HasEvent("Waiting for datagram"));
 
+                // A message made while the first datagram is handled reaches the event as well.
+                peer.Send(TftpPeer.Request(1, "missing.txt", "octet"), served.Port);
+                Assert.Equal(1, TftpPeer.ErrorCode(peer.Receive()));
+                Assert.True(served.HasEvent("Could not find file"));
+
                 TFTPTransferState state = served.FirstTransfer.CurrState.TransferState;
-                Assert.Equal(1300, state.FileLength);
-                Assert.Equal(1300, state.BytesTransfered);
+                Assert.Equal(100, state.FileLength);
+                Assert.Equal(100, state.BytesTransfered);
                 Assert.True(state.Closed);
                 Assert.False(state.ErrorOccurred);
             }
