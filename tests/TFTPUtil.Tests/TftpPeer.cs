@@ -71,6 +71,7 @@ namespace TFTPUtil.Tests
     {
         public readonly UdpClient Udp;
         public IPEndPoint LastFrom;
+        public List<byte[]> Blocks = new List<byte[]>(); // the DATA packets Download received
 
         public TftpPeer(string address = "127.0.0.1")
         {
@@ -137,9 +138,6 @@ namespace TFTPUtil.Tests
         }
 
         // Reads a file as a client does: acknowledges each DATA block until a short one ends it.
-        // The DATA packets are kept in Blocks.
-        public List<byte[]> Blocks = new List<byte[]>();
-
         public byte[] Download(int port, string name, int blockSize = 512, params string[] options)
         {
             Send(Request(1, name, "octet", options), port);
