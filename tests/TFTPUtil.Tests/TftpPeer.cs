@@ -147,8 +147,6 @@ namespace TFTPUtil.Tests
                 byte[] packet = Receive();
                 if (packet == null || packet[1] == 5)
                     return null;
-                if (packet[1] == 6)
-                    continue;
                 Blocks.Add(packet);
                 content.Write(packet, 4, packet.Length - 4);
                 Udp.Send(new byte[] { 0, 4, packet[2], packet[3] }, 4, LastFrom);
