@@ -277,7 +277,7 @@ namespace TFTPUtil
 							}
 							else
 							{
-								if((DateTime.Now.Ticks - State.Timestamp)/10000000 > State.TimeoutSeconds && State.OriginalOpcode == GlobTFTPop.WRQ)
+								if((DateTime.Now.Ticks - State.Timestamp)/10000000 > State.ResendIntervalSeconds && State.OriginalOpcode == GlobTFTPop.WRQ)
 								{
 									this.AddMsg(NSpring.Logging.Level.Info, "Resending ACK to " + State.RemoteIPAddress.ToString() + ":" + State.RemotePortNumber);
 									IPEndPoint TempEndPoint = new IPEndPoint(IPAddress.Parse(State.RemoteIPAddress), State.RemotePortNumber);

@@ -170,6 +170,23 @@ namespace TFTPUtil.Tests
         }
 
         [Fact]
+        public void SilentUploader_GetsTheLastAckAgainBeforeTheTimeout()
+        {
+            using (ServedFolder served = new ServedFolder(timeout: 10))
+            using (TftpPeer peer = new TftpPeer())
+            {
+                peer.Send(TftpPeer.Request(2, "late.dat", "octet"), served.Port);
+                Assert.Equal(new byte[] { 0, 4, 0, 0 }, peer.Receive());
+                Assert.Equal(new byte[] { 0, 4, 0, 0 }, peer.Receive(4000));
+
+                peer.Udp.Send(new byte[] { 0, 3, 0, 1, 42 }, 5, peer.LastFrom);
+                Assert.Equal(new byte[] { 0, 4, 0, 1 }, peer.Receive());
+                TftpPeer.WaitFor(() => served.HasEvent("Successfully received file late.dat"));
+                Assert.Equal(new byte[] { 42 }, File.ReadAllBytes(Path.Combine(served.Folder, "late.dat")));
+            }
+        }
+
+        [Fact]
         public void Events_CarryMessagesAtOrAboveSendEventLevel_AndTheTransferState()
         {
             using (ServedFolder served = new ServedFolder(display: "Info"))
