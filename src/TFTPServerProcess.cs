@@ -236,7 +236,7 @@ namespace TFTPUtil
 			}
 			catch (ThreadInterruptedException)
 			{
-				// CheckStates interrupts a process that stopped listening; its thread just ends
+				// TFTPServer.CheckStates interrupts a process that stopped listening; its thread just ends
 			}
 
 		}
@@ -470,27 +470,19 @@ namespace TFTPUtil
 							else
 							{
 								this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending unknown error generated in RRQ to " + EndPointString);
-								if(State != null)
-								{
-									State.ErrorOccurred = true;
-									State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
-								}
+								State?.ErrorOccurred = true;
+								State?.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
 								this.SendUnknownError(RemoteEndPoint);
-								if(State != null)
-									State.Close();
+								State?.Close();
 							}
 						}
 						else
 						{
 							this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending unknown error generated in RRQ to " + EndPointString);
-							if(State != null)
-							{
-								State.ErrorOccurred = true;
-								State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
-							}
+							State?.ErrorOccurred = true;
+							State?.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
 							this.SendUnknownError(RemoteEndPoint);
-							if(State != null)
-								State.Close();
+							State?.Close();
 						}
 					}
 					break;
@@ -546,22 +538,16 @@ namespace TFTPUtil
 							else
 							{
 								this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending unknown error generated in WRQ to " + EndPointString);
-								if(State != null)
-								{
-									State.ErrorOccurred = true;
-									State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
-								}
+								State?.ErrorOccurred = true;
+								State?.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
 								this.SendUnknownError(RemoteEndPoint);
 							}
 						}
 						else
 						{
 							this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending unknown error generated in WRQ to " + EndPointString);
-							if(State != null)
-							{
-								State.ErrorOccurred = true;
-								State.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
-							}
+							State?.ErrorOccurred = true;
+							State?.ErrorMsg = "An unknown error occured while processing a write request from " + EndPointString;
 							this.SendUnknownError(RemoteEndPoint);
 						}
 
