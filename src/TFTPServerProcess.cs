@@ -417,7 +417,7 @@ namespace TFTPUtil
 						}
 						else if(ExistingState == false && FoundOptions[0] != "")
 						{
-							if(FoundOptions[1] == "octet" || FoundOptions[1] == "netascii")
+							if(FoundOptions.Length > 1 && (FoundOptions[1] == "octet" || FoundOptions[1] == "netascii"))
 							{
 								State = this.CreateNewState(RemoteEndPoint, i, FoundOptions[0], FoundOptions[1], TFTPServerProcess.DefaultBlockSize);
 								if(this.SendOptions(FoundOptions, State, RemoteEndPoint) == true)
@@ -514,7 +514,7 @@ namespace TFTPUtil
 						}
 						else if(ExistingState == false && FoundOptions[0] != "")
 						{
-							if(FoundOptions[1] == "octet" || FoundOptions[1] == "netascii")
+							if(FoundOptions.Length > 1 && (FoundOptions[1] == "octet" || FoundOptions[1] == "netascii"))
 							{
 								State = this.CreateNewState(RemoteEndPoint, i, FoundOptions[0], FoundOptions[1], TFTPServerProcess.DefaultBlockSize);
 								if(this.SendOptions(FoundOptions, State, RemoteEndPoint) == true)
@@ -699,7 +699,7 @@ namespace TFTPUtil
 
 					lock (CurrStatesLock)
 					{
-						State.ErrorOccurred = true;
+						State?.ErrorOccurred = true;
 						ArrayList ErrorBytes = new ArrayList(5);
 						for (int result = 4;result<NumBytesReceived;result++)
 						{
@@ -711,7 +711,7 @@ namespace TFTPUtil
 							
 						}
 						string ResultString = System.Text.Encoding.ASCII.GetString( (byte[])ErrorBytes.ToArray(typeof(byte)));
-						State.ErrorMsg = "Received TFTP error message \"" + ResultString + "\" from " + EndPointString;
+						State?.ErrorMsg = "Received TFTP error message \"" + ResultString + "\" from " + EndPointString;
 						this.AddMsg(NSpring.Logging.Level.Info, "Received TFTP error message \"" + ResultString + "\" from " + EndPointString);
 						this.StopListener();
 						if(ExistingState == true)

@@ -128,6 +128,9 @@ namespace TFTPUtil.Tests
                 Assert.Equal(0, TftpPeer.ErrorCode(peer.Receive()));
                 peer.Send(TftpPeer.Request(2, "", "octet"), served.Port);
                 Assert.Equal(0, TftpPeer.ErrorCode(peer.Receive()));
+                peer.Udp.Send(new byte[] { 0, 5, 0, 0, 0 }, 5, peer.LastFrom);
+                peer.Send(new byte[] { 0, 1, 115, 0 }, served.Port);
+                Assert.Equal(0, TftpPeer.ErrorCode(peer.Receive()));
 
                 Assert.True(served.Server.IsListening);
                 Assert.Equal(content, peer.Download(served.Port, "small.txt"));
