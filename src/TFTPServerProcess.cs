@@ -650,7 +650,7 @@ namespace TFTPUtil
 					{
 						lock(CurrStatesLock)
 						{
-							if(State.SentRecvLastBlock)
+							if(State.SentRecvLastBlock && ReceivedBytes[2] == State.BlockIDByte1 && ReceivedBytes[3] == State.BlockIDByte2)
 							{
 								long TxSeconds = (State.StopTransferTicks-State.StartTransferTicks)/10000000;
 								long TxBytesPerSecond;

@@ -268,11 +268,10 @@ namespace TFTPUtil
 				{
 				TransferState.BytesTransfered+=BlockSize;
 				ReturnBytes = BR.ReadBytes(BlockSize);
-	
-				// Only full blocks are kept for resending; the final short or empty block is not
-				// stored in LastBytes.
-				LastBytes = ReturnBytes;
 				}
+	
+				// Every block sent, the final short or empty block too, is kept for resending.
+				LastBytes = ReturnBytes;
 			}
 			else
 			{

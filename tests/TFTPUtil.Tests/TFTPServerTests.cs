@@ -24,6 +24,16 @@ namespace TFTPUtil.Tests
                 peer.Blocks.Clear();
                 Assert.Equal(multiple, peer.Download(served.Port, "bin1024.dat"));
                 Assert.Equal(new byte[] { 0, 3, 0, 3 }, peer.Blocks.Last());
+
+                // The final block is lost: the ACK of the block before it gets the final block again.
+                peer.Send(TftpPeer.Request(1, "bin1300.dat", "octet"), served.Port);
+                byte[] last = null;
+                foreach (byte acked in new byte[] { 1, 2, 2 })
+                {
+                    last = peer.Receive();
+                    peer.Udp.Send(new byte[] { 0, 4, 0, acked }, 4, peer.LastFrom);
+                }
+                Assert.Equal(last, peer.Receive());
             }
         }
 
