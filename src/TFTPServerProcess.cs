@@ -1034,6 +1034,8 @@ namespace TFTPUtil
 						this.Send(RemoteEndPoint, (byte[])outbuffer.ToArray(typeof(byte)));
 						this.sentOACK = true;
 					}
+					else
+						SuccessfullOptions = true;	// only options we do not support: go on as without options
 				}
 				catch (Exception e)
 				{

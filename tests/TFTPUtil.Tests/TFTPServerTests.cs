@@ -105,6 +105,10 @@ namespace TFTPUtil.Tests
                 oack = peer.Receive();
                 Assert.Equal(6, oack[1]);
                 Assert.Equal("700", TftpPeer.OackOptions(oack)["tsize"]);
+
+                // Options the server does not support are ignored, not refused.
+                peer.Send(TftpPeer.Request(1, "bin1300.dat", "octet", "multicast", ""), served.Port);
+                Assert.Equal(516, peer.Receive().Length);
             }
             using (ServedFolder served = new ServedFolder(options: false))
             using (TftpPeer peer = new TftpPeer())
