@@ -591,6 +591,8 @@ namespace TFTPUtil
         // GetFile is used to initiate a file download from a TFTP server
         public void GetFile(string Host, int Port, string Filename, bool Filesize, int Timeout, int TransferSize)
         {
+            IPEndPoint remote = new IPEndPoint(IPAddress.Parse(Host), Port);
+
             TFTPServerProcessContainer state =
                         new TFTPServerProcessContainer(new TFTPServerProcess(this.FullPath, this.LogLevel, this.EventLevel,
                                                     this.AllowRRQ, this.AllowWRQ,
@@ -604,8 +606,6 @@ namespace TFTPUtil
 
             ClientMode = true;
             ClientHost = Host;
-
-            IPEndPoint remote = new IPEndPoint(IPAddress.Parse(Host), Port);
 
             lock (CurrStatesLock)
             {
@@ -631,6 +631,8 @@ namespace TFTPUtil
         // PutFile is used to initiate the upload of a file to a TFTP server
         public void PutFile(string Host, int Port, string Filename, bool Filesize, int Timeout, int TransferSize)
         {
+            IPEndPoint remote = new IPEndPoint(IPAddress.Parse(Host), Port);
+
             TFTPServerProcessContainer state =
                         new TFTPServerProcessContainer(new TFTPServerProcess(this.FullPath, this.LogLevel, this.EventLevel,
                                                     this.AllowRRQ, this.AllowWRQ,
@@ -644,8 +646,6 @@ namespace TFTPUtil
 
             ClientMode = true;
             ClientHost = Host;
-
-            IPEndPoint remote = new IPEndPoint(IPAddress.Parse(Host), Port);
 
             lock (CurrStatesLock)
             {

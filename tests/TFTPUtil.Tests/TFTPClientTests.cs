@@ -34,6 +34,11 @@ namespace TFTPUtil.Tests
                 TFTPServerProcess transfer = Transfer(folder, true, served.Port, "bin1300.dat", false, 1, 512);
                 Assert.False(transfer.CurrState.ErrorOccurred);
                 Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "bin1300.dat")));
+
+                // A host name is refused before any transfer is started.
+                TFTPServer client = new TFTPServer(0, IPAddress.Loopback, folder);
+                client.TFTPServerTransferEvent += (o, e) => Assert.Fail("a transfer was started");
+                Assert.Throws<System.FormatException>(() => client.GetFile("localhost", served.Port, "bin1300.dat", false, 1, 512));
             }
         }
 
