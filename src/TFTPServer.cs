@@ -317,6 +317,7 @@ namespace TFTPUtil
             catch (SocketException e)
             {
                 Loop = false;
+                mySocket?.Close();
 
                 if (e.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
@@ -335,6 +336,8 @@ namespace TFTPUtil
 
         private void StartCheckTimer()
         {
+            if (CheckTimer != null)
+                CheckTimer.Dispose();
             CheckTimer = new System.Threading.Timer(new TimerCallback(CheckStates), null, 1000, 1000);
         }
 
@@ -740,7 +743,7 @@ namespace TFTPUtil
         {
             try
             {
-                if (IPAddress.Any == IPAddr)
+                if (IPAddress.Any.Equals(IPAddr))
                 {
                     myEndpoint = new IPEndPoint(IPAddress.Any, ListenerPort);
                 }
@@ -1004,7 +1007,7 @@ namespace TFTPUtil
                                 logger.EventFormatter = new NSpring.Logging.EventFormatters.PatternEventFormatter("{ts} {msg}");
                                 break;
                             case "text file":
-                                if (logger.GetType().ToString() != "NSpring.Logging.Loggers.FileLogger")
+                                if (logger.GetType().ToString() != "NSpring.Logging.Loggers.FileLogger" || LoggingMethodOptions != value[1])
                                 {
                                     logger = new NSpring.Logging.Loggers.FileLogger(value[1]);
                                 }
@@ -1066,7 +1069,7 @@ namespace TFTPUtil
                         if (BadIPs[i] != null)
                         {
                             ips += BadIPs[i].ToString();
-                            if (i != BadIPs.Length - 1)
+                            if (i != BadIPs.Length - 1 && BadIPs[i + 1] != null)
                             {
                                 ips += ";";
                             }

@@ -665,7 +665,7 @@ namespace TFTPUtil
 							}
 							else
 							{
-								if(ReceivedBytes[3] == 0 && ReceivedBytes[4] == 0 )
+								if(ReceivedBytes[2] == 0 && ReceivedBytes[3] == 0 )
 								{
 									if(State.BlocksizeOption == true || State.TimeoutOption == true)
 									{
@@ -782,7 +782,8 @@ namespace TFTPUtil
 				default:
 					this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending error4 generated in default case " + EndPointString);
 					this.Send(RemoteEndPoint, this.Error4);
-					this.StopListener();
+					if(ExistingState == true)
+						this.StopListener();
 					break;
 			}
 		}
