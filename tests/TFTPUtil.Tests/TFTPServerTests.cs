@@ -142,6 +142,7 @@ namespace TFTPUtil.Tests
                 Assert.Equal(0, TftpPeer.ErrorCode(peer.Receive()));
                 peer.Send(TftpPeer.Request(2, "", "octet"), served.Port);
                 Assert.Equal(0, TftpPeer.ErrorCode(peer.Receive()));
+                // An error packet to the process that answered, then a read request for "s" with no mode.
                 peer.Udp.Send(new byte[] { 0, 5, 0, 0, 0 }, 5, peer.LastFrom);
                 peer.Send(new byte[] { 0, 1, 115, 0 }, served.Port);
                 Assert.Equal(0, TftpPeer.ErrorCode(peer.Receive()));
