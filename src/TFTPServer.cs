@@ -409,7 +409,7 @@ namespace TFTPUtil
                 bool recved = false;
 
                 // Declare a byte array to receive incoming bytes in to
-                byte[] bytBytes = new byte[MaxRecvSize];
+                byte[] receivedBytes = new byte[MaxRecvSize];
 
                 // Create an EndPoint object to capture who the request came from.
                 EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
@@ -419,7 +419,7 @@ namespace TFTPUtil
                 int numBytes = 0;
                 try
                 {
-                    numBytes = mySocket.ReceiveFrom(bytBytes, ref remote);
+                    numBytes = mySocket.ReceiveFrom(receivedBytes, ref remote);
                     recved = true;
                 }
                 catch (Exception e)
@@ -490,7 +490,7 @@ namespace TFTPUtil
                     if (continueprocessing)
                         if (!processblocked)
                         {
-                            ProcessDatagram(bytBytes, numBytes, remoteIPEndPoint);
+                            ProcessDatagram(receivedBytes, numBytes, remoteIPEndPoint);
                         }
                         else
                         {
@@ -505,9 +505,9 @@ namespace TFTPUtil
         {
             // Valid opcodes are 1 = RRQ, 2 = WRQ, 3 = Data, 4 = ACK and 5 = Error
             int opcode = Convert.ToInt16(ReceivedBytes[1]);
-            string str = RemoteEndPoint.Address.ToString() + ":" + RemoteEndPoint.Port.ToString();
+            string endPointString = RemoteEndPoint.Address.ToString() + ":" + RemoteEndPoint.Port.ToString();
 
-            AddMsg(Level.Verbose, "Found Opcode " + opcode.ToString() + " from " + str);
+            AddMsg(Level.Verbose, "Found Opcode " + opcode.ToString() + " from " + endPointString);
             switch (opcode)
             {
                 case 1: // Read Request
@@ -545,7 +545,7 @@ namespace TFTPUtil
                     }
                     break;
                 default:
-                    AddMsg(Level.Verbose, "Sending error4 generated in default case " + str);
+                    AddMsg(Level.Verbose, "Sending error4 generated in default case " + endPointString);
                     Send(RemoteEndPoint, this.Error4);
                     break;
             }

@@ -341,11 +341,11 @@ namespace TFTPUtil
 					{
 						this.AddMsg(NSpring.Logging.Level.Debug,"Entered ClientMode");
 						IPCheckPassed = false;
-						bool CouldNotParse = false;
+						bool CouldParse = false;
 						try
 						{
 							IPAddress TempHost = IPAddress.Parse(this.ClientHost);
-							CouldNotParse =true;
+							CouldParse =true;
 							if(RemoteIPEndPoint.Address.Equals(TempHost))
 							{
 								IPCheckPassed = true;
@@ -355,7 +355,7 @@ namespace TFTPUtil
 						{
 							this.AddMsg(NSpring.Logging.Level.Debug,"ClientHost \"" + ClientHost + "\" was not an IP address");
 						}
-						if(!CouldNotParse)
+						if(!CouldParse)
 						{
 							foreach(IPAddress ip in Dns.GetHostAddresses(this.ClientHost))
 							{
@@ -378,16 +378,16 @@ namespace TFTPUtil
 
 		public void ProcessDatagram(byte[] ReceivedBytes, int NumBytesReceived, IPEndPoint RemoteEndPoint)
 		{
-			int i = Convert.ToInt16(ReceivedBytes[1]);
+			int Opcode = Convert.ToInt16(ReceivedBytes[1]);
 			string EndPointString = RemoteEndPoint.Address.ToString() + ":" + RemoteEndPoint.Port;
-			this.AddMsg(NSpring.Logging.Level.Verbose, ident.ToString() + ": Found Opcode " + i + " from " + EndPointString);
+			this.AddMsg(NSpring.Logging.Level.Verbose, ident.ToString() + ": Found Opcode " + Opcode + " from " + EndPointString);
 			bool ExistingState = true;
 
 			lock(CurrStatesLock)
 			{		
 				ExistingState = CheckForExistingTID(RemoteEndPoint);
 			}
-			switch(i) 
+			switch(Opcode) 
 			{
 				case GlobTFTPop.RRQ:
 
@@ -419,7 +419,7 @@ namespace TFTPUtil
 						{
 							if(FoundOptions.Length > 1 && (FoundOptions[1] == "octet" || FoundOptions[1] == "netascii"))
 							{
-								State = this.CreateNewState(RemoteEndPoint, i, FoundOptions[0], FoundOptions[1], TFTPServerProcess.DefaultBlockSize);
+								State = this.CreateNewState(RemoteEndPoint, Opcode, FoundOptions[0], FoundOptions[1], TFTPServerProcess.DefaultBlockSize);
 								if(this.SendOptions(FoundOptions, State, RemoteEndPoint) == true)
 								{
 									byte[] FileData = new byte[0];
@@ -516,7 +516,7 @@ namespace TFTPUtil
 						{
 							if(FoundOptions.Length > 1 && (FoundOptions[1] == "octet" || FoundOptions[1] == "netascii"))
 							{
-								State = this.CreateNewState(RemoteEndPoint, i, FoundOptions[0], FoundOptions[1], TFTPServerProcess.DefaultBlockSize);
+								State = this.CreateNewState(RemoteEndPoint, Opcode, FoundOptions[0], FoundOptions[1], TFTPServerProcess.DefaultBlockSize);
 								if(this.SendOptions(FoundOptions, State, RemoteEndPoint) == true)
 								{
 									if(sentOACK == false)
@@ -701,13 +701,13 @@ namespace TFTPUtil
 					{
 						State?.ErrorOccurred = true;
 						ArrayList ErrorBytes = new ArrayList(5);
-						for (int result = 4;result<NumBytesReceived;result++)
+						for (int index = 4;index<NumBytesReceived;index++)
 						{
-							if(ReceivedBytes[result]==0)
+							if(ReceivedBytes[index]==0)
 							{
 								break;
 							}
-							ErrorBytes.Add(ReceivedBytes[result]);
+							ErrorBytes.Add(ReceivedBytes[index]);
 							
 						}
 						string ResultString = System.Text.Encoding.ASCII.GetString( (byte[])ErrorBytes.ToArray(typeof(byte)));
@@ -902,16 +902,16 @@ namespace TFTPUtil
 		{
 			ArrayList Options = new ArrayList(5);
 			ArrayList CurrOption = new ArrayList(10);
-			for (int result = 2;result<NumReceivedBytes;result++)
+			for (int index = 2;index<NumReceivedBytes;index++)
 			{
-				if(ReceivedBytes[result]==0)
+				if(ReceivedBytes[index]==0)
 				{
 					Options.Add(System.Text.Encoding.ASCII.GetString( (byte[])CurrOption.ToArray(typeof(byte))));
 					CurrOption.Clear();
 				}
 				else
 				{
-					CurrOption.Add(ReceivedBytes[result]);
+					CurrOption.Add(ReceivedBytes[index]);
 				}
 			}
 			return (string[])Options.ToArray(typeof(string));
