@@ -510,8 +510,8 @@ namespace TFTPUtil
             AddMsg(Level.Verbose, "Found Opcode " + opcode.ToString() + " from " + endPointString);
             switch (opcode)
             {
-                case 1: // Read Request
-                case 2: // Write Request
+                case GlobTFTPop.RRQ:
+                case GlobTFTPop.WRQ:
                     TFTPServerProcessContainer state =
                         new TFTPServerProcessContainer(new TFTPServerProcess(this.FullPath, this.LogLevel, this.EventLevel,
                                                     this.AllowRRQ, this.AllowWRQ,

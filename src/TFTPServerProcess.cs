@@ -263,11 +263,11 @@ namespace TFTPUtil
 						if(DateTime.Now.Ticks - State.Timestamp > 0)
 						{
 
-							if((DateTime.Now.Ticks - State.Timestamp)/10000000 > State.TimeoutSeconds)
+							if((DateTime.Now.Ticks - State.Timestamp)/TimeSpan.TicksPerSecond > State.TimeoutSeconds)
 							{
 								{
 									this.AddMsg(NSpring.Logging.Level.Info, "Timeout for " + State.TransferType + " request of file " + State.Filename + " connection " + State.RemoteIPAddress.ToString() + ":" + State.RemotePortNumber);
-									this.AddMsg(NSpring.Logging.Level.Verbose,"Timeout was " + ((DateTime.Now.Ticks - State.Timestamp)/10000000) + " seconds");
+									this.AddMsg(NSpring.Logging.Level.Verbose,"Timeout was " + ((DateTime.Now.Ticks - State.Timestamp)/TimeSpan.TicksPerSecond) + " seconds");
 									//send nothing because other end is probably gone
 									State.ErrorOccurred = true;
 									State.ErrorMsg = "Timeout occured for " + State.TransferType + " request of file " + State.Filename + " from " + State.RemoteIPAddress.ToString();
@@ -277,7 +277,7 @@ namespace TFTPUtil
 							}
 							else
 							{
-								if((DateTime.Now.Ticks - State.Timestamp)/10000000 > State.ResendIntervalSeconds && State.OriginalOpcode == GlobTFTPop.WRQ)
+								if((DateTime.Now.Ticks - State.Timestamp)/TimeSpan.TicksPerSecond > State.ResendIntervalSeconds && State.OriginalOpcode == GlobTFTPop.WRQ)
 								{
 									this.AddMsg(NSpring.Logging.Level.Info, "Resending ACK to " + State.RemoteIPAddress.ToString() + ":" + State.RemotePortNumber);
 									IPEndPoint TempEndPoint = new IPEndPoint(IPAddress.Parse(State.RemoteIPAddress), State.RemotePortNumber);
@@ -319,7 +319,7 @@ namespace TFTPUtil
 				}
 				catch(Exception e)
 				{
-					if(e.GetType().FullName == "System.Net.Sockets.SocketException" && ((System.Net.Sockets.SocketException)e).ErrorCode != 10004) 	// Handle errors from socket sutdown.
+					if(e.GetType().FullName == "System.Net.Sockets.SocketException" && ((System.Net.Sockets.SocketException)e).ErrorCode != (int)SocketError.Interrupted) 	// Handle errors from socket sutdown.
 					{
 						if(Loop)
 						{
@@ -522,7 +522,7 @@ namespace TFTPUtil
 									if(sentOACK == false)
 									{
 										this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending ACK for WRQ to " + EndPointString);
-										this.Send(RemoteEndPoint, new byte[]{0, 4, 0, 0});
+										this.Send(RemoteEndPoint, new byte[]{0, GlobTFTPop.ACK, 0, 0});
 									}
 									
 								}
@@ -590,13 +590,13 @@ namespace TFTPUtil
 								}
 								this.AddMsg(NSpring.Logging.Level.Verbose,ident.ToString() + ": Sending ACK for DATA to " + EndPointString);
 
-								this.Send(RemoteEndPoint, new byte[]{0,4,ReceivedBytes[2],ReceivedBytes[3]});
+								this.Send(RemoteEndPoint, new byte[]{0,GlobTFTPop.ACK,ReceivedBytes[2],ReceivedBytes[3]});
 								lock(CurrStatesLock)
 								{
 									if(NumBytesReceived-4 < State.BlockSize)
 									{
 										State.Close();
-										long RxSeconds = (State.StopTransferTicks-State.StartTransferTicks)/10000000;
+										long RxSeconds = (State.StopTransferTicks-State.StartTransferTicks)/TimeSpan.TicksPerSecond;
 										long RxBytesPerSecond;
 										if(RxSeconds > 0)
 											RxBytesPerSecond = State.Filesize/RxSeconds;
@@ -652,7 +652,7 @@ namespace TFTPUtil
 						{
 							if(State.SentRecvLastBlock && ReceivedBytes[2] == State.BlockIDByte1 && ReceivedBytes[3] == State.BlockIDByte2)
 							{
-								long TxSeconds = (State.StopTransferTicks-State.StartTransferTicks)/10000000;
+								long TxSeconds = (State.StopTransferTicks-State.StartTransferTicks)/TimeSpan.TicksPerSecond;
 								long TxBytesPerSecond;
 								if(TxSeconds > 0)
 									TxBytesPerSecond = State.Filesize/TxSeconds;
@@ -927,7 +927,7 @@ namespace TFTPUtil
 				{
 					//first setup header
 					outbuffer.Add(Convert.ToByte(0));
-					outbuffer.Add(Convert.ToByte(6));
+					outbuffer.Add(GlobTFTPop.OACK);
 		
 					//go through each option
 					for(int counter = 2; counter<FoundOptions.Length; counter++, counter++)
@@ -1061,7 +1061,7 @@ namespace TFTPUtil
 			IPEndPoint RemoteEndPoint = new IPEndPoint(IPAddress.Parse(Host), Port);
 			ArrayList Buffer = new ArrayList(20);
 			Buffer.Add(Convert.ToByte(0));
-			Buffer.Add(Convert.ToByte(1));
+			Buffer.Add(GlobTFTPop.RRQ);
 			byte[] TempFilename = System.Text.Encoding.ASCII.GetBytes(Filename);
 			foreach(byte b in TempFilename)
 			{
@@ -1125,7 +1125,7 @@ namespace TFTPUtil
 				Buffer.Add(Convert.ToByte(0));
 			}
 			this.AddMsg(NSpring.Logging.Level.Info, "Sending get request for file " + Filename + " to " + Host + ":" + Port);
-			State = this.CreateNewState(RemoteEndPoint, 2, Filename, "octet", TransferSize);
+			State = this.CreateNewState(RemoteEndPoint, GlobTFTPop.WRQ, Filename, "octet", TransferSize);
 			this.Send(RemoteEndPoint, (byte[])Buffer.ToArray(typeof(byte)));
 		}
 
@@ -1150,7 +1150,7 @@ namespace TFTPUtil
 				IPEndPoint RemoteEndPoint = new IPEndPoint(IPAddress.Parse(Host), Port);
 				ArrayList Buffer = new ArrayList(20);
 				Buffer.Add(Convert.ToByte(0));
-				Buffer.Add(Convert.ToByte(2));
+				Buffer.Add(GlobTFTPop.WRQ);
 				byte[] TempBaseName = System.Text.Encoding.ASCII.GetBytes(BaseName);
 				foreach(byte b in TempBaseName)
 				{
@@ -1220,7 +1220,7 @@ namespace TFTPUtil
 				}
 				UploadFileInfo = null;
 				this.AddMsg(NSpring.Logging.Level.Info, "Sending put request for file " + BaseName + " to " + Host  );
-				State = this.CreateNewState(RemoteEndPoint, 1, BaseName, "octet", TransferSize);
+				State = this.CreateNewState(RemoteEndPoint, GlobTFTPop.RRQ, BaseName, "octet", TransferSize);
 				this.Send(RemoteEndPoint, (byte[])Buffer.ToArray(typeof(byte)));
 				return;
 			}

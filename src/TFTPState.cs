@@ -367,11 +367,11 @@ namespace TFTPUtil
 				string Datatype = "unknown";
 				switch (OriginalOpcode)
 				{
-					case 1: Datatype = "read";break;
-					case 2: Datatype = "write";break;
-					case 3: Datatype = "data";break;
-					case 4: Datatype = "ACK";break;
-					case 5: Datatype = "error";break;
+					case GlobTFTPop.RRQ: Datatype = "read";break;
+					case GlobTFTPop.WRQ: Datatype = "write";break;
+					case GlobTFTPop.DATA: Datatype = "data";break;
+					case GlobTFTPop.ACK: Datatype = "ACK";break;
+					case GlobTFTPop.ERR: Datatype = "error";break;
 				}
 				return Datatype;
 			}
