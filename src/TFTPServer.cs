@@ -504,7 +504,7 @@ namespace TFTPUtil
         private void ProcessDatagram(byte[] ReceivedBytes, int NumBytesReceived, IPEndPoint RemoteEndPoint)
         {
             // Valid opcodes are 1 = RRQ, 2 = WRQ, 3 = Data, 4 = ACK and 5 = Error
-            int opcode = Convert.ToInt16(ReceivedBytes[1]);
+            int opcode = ReceivedBytes[1];
             string endPointString = RemoteEndPoint.Address.ToString() + ":" + RemoteEndPoint.Port.ToString();
 
             AddMsg(Level.Verbose, "Found Opcode " + opcode.ToString() + " from " + endPointString);

@@ -92,7 +92,6 @@ namespace TFTPUtil
 		public TFTPServerProcess()
 		{
 
-			Random RandomObject = new Random();
 			IPHostEntry localhost = Dns.GetHostEntry(Dns.GetHostName());
 			//use the first address returned
 			myEndpoint = new IPEndPoint(localhost.AddressList[0],0);		//0 is a wild card
@@ -100,7 +99,6 @@ namespace TFTPUtil
 
 		public TFTPServerProcess(string FilePath, NSpring.Logging.Level LoggingLevel, NSpring.Logging.Level DisplayLevel, bool AllowRRQ, bool AllowWRQ, bool AllowWRQOverwrite, bool AllowTFTPOptions, bool CheckReadWriteState, int ResendInterval, int TimeoutInterval, NSpring.Logging.Logger logger, IPAddress srvaddr)
 		{
-			Random RandomObject = new Random();
 			IPHostEntry localhost = Dns.GetHostEntry(Dns.GetHostName());
 			//find matching address
 			myEndpoint = new IPEndPoint(localhost.AddressList[0],0);		//0 is a wild card
@@ -266,11 +264,11 @@ namespace TFTPUtil
 							if((DateTime.Now.Ticks - State.Timestamp)/TimeSpan.TicksPerSecond > State.TimeoutSeconds)
 							{
 								{
-									this.AddMsg(NSpring.Logging.Level.Info, "Timeout for " + State.TransferType + " request of file " + State.Filename + " connection " + State.RemoteIPAddress.ToString() + ":" + State.RemotePortNumber);
+									this.AddMsg(NSpring.Logging.Level.Info, "Timeout for " + State.TransferType + " request of file " + State.Filename + " connection " + State.RemoteIPAddress + ":" + State.RemotePortNumber);
 									this.AddMsg(NSpring.Logging.Level.Verbose,"Timeout was " + ((DateTime.Now.Ticks - State.Timestamp)/TimeSpan.TicksPerSecond) + " seconds");
 									//send nothing because other end is probably gone
 									State.ErrorOccurred = true;
-									State.ErrorMsg = "Timeout occured for " + State.TransferType + " request of file " + State.Filename + " from " + State.RemoteIPAddress.ToString();
+									State.ErrorMsg = "Timeout occured for " + State.TransferType + " request of file " + State.Filename + " from " + State.RemoteIPAddress;
 									State.Close();
 								}
 						
@@ -279,7 +277,7 @@ namespace TFTPUtil
 							{
 								if((DateTime.Now.Ticks - State.Timestamp)/TimeSpan.TicksPerSecond > State.ResendIntervalSeconds && State.OriginalOpcode == GlobTFTPop.WRQ)
 								{
-									this.AddMsg(NSpring.Logging.Level.Info, "Resending ACK to " + State.RemoteIPAddress.ToString() + ":" + State.RemotePortNumber);
+									this.AddMsg(NSpring.Logging.Level.Info, "Resending ACK to " + State.RemoteIPAddress + ":" + State.RemotePortNumber);
 									IPEndPoint TempEndPoint = new IPEndPoint(IPAddress.Parse(State.RemoteIPAddress), State.RemotePortNumber);
 									Send(TempEndPoint, new byte[]{0, GlobTFTPop.ACK, State.BlockIDByte1, State.BlockIDByte2});
 								}
@@ -378,7 +376,7 @@ namespace TFTPUtil
 
 		public void ProcessDatagram(byte[] ReceivedBytes, int NumBytesReceived, IPEndPoint RemoteEndPoint)
 		{
-			int Opcode = Convert.ToInt16(ReceivedBytes[1]);
+			int Opcode = ReceivedBytes[1];
 			string EndPointString = RemoteEndPoint.Address.ToString() + ":" + RemoteEndPoint.Port;
 			this.AddMsg(NSpring.Logging.Level.Verbose, ident.ToString() + ": Found Opcode " + Opcode + " from " + EndPointString);
 			bool ExistingState = true;
@@ -880,8 +878,7 @@ namespace TFTPUtil
 
 		private TFTPState CreateNewState(IPEndPoint RemoteEndPoint, int CurrOpcode, string filename, string type, int BlockSize)
 		{
-			TFTPState tempState = new TFTPState(myEndpoint.Address, myEndpoint.Port, RemoteEndPoint.Address, RemoteEndPoint.Port, CurrOpcode, filename, type, this.FullPath, this.AllowWRQOverwrite, ResendInterval, Timeout, ClientMode, BlockSize);
-			return tempState;
+			return new TFTPState(myEndpoint.Address, myEndpoint.Port, RemoteEndPoint.Address, RemoteEndPoint.Port, CurrOpcode, filename, type, this.FullPath, this.AllowWRQOverwrite, ResendInterval, Timeout, ClientMode, BlockSize);
 
 		}
 
@@ -1068,34 +1065,34 @@ namespace TFTPUtil
 				Buffer.Add(b);
 			}
 			Buffer.Add(Convert.ToByte(0));	//terminate filename with 0
-			Buffer.Add(Convert.ToByte(System.Convert.ToChar("o")));
-			Buffer.Add(Convert.ToByte(System.Convert.ToChar("c")));
-			Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
-			Buffer.Add(Convert.ToByte(System.Convert.ToChar("e")));
-			Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
+			Buffer.Add(Convert.ToByte('o'));
+			Buffer.Add(Convert.ToByte('c'));
+			Buffer.Add(Convert.ToByte('t'));
+			Buffer.Add(Convert.ToByte('e'));
+			Buffer.Add(Convert.ToByte('t'));
 			Buffer.Add(Convert.ToByte(0));
 			if(Filesize == true)
 			{
 				
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("s")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("i")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("z")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("e")));
+				Buffer.Add(Convert.ToByte('t'));
+				Buffer.Add(Convert.ToByte('s'));
+				Buffer.Add(Convert.ToByte('i'));
+				Buffer.Add(Convert.ToByte('z'));
+				Buffer.Add(Convert.ToByte('e'));
 				Buffer.Add(Convert.ToByte(0));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("0")));
+				Buffer.Add(Convert.ToByte('0'));
 				Buffer.Add(Convert.ToByte(0));
 			}
 			if(TransferSize != TFTPServerProcess.DefaultBlockSize)
 			{
 				
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("b")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("l")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("k")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("s")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("i")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("z")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("e")));
+				Buffer.Add(Convert.ToByte('b'));
+				Buffer.Add(Convert.ToByte('l'));
+				Buffer.Add(Convert.ToByte('k'));
+				Buffer.Add(Convert.ToByte('s'));
+				Buffer.Add(Convert.ToByte('i'));
+				Buffer.Add(Convert.ToByte('z'));
+				Buffer.Add(Convert.ToByte('e'));
 				Buffer.Add(Convert.ToByte(0));
 				string ascSize = TransferSize.ToString();
 
@@ -1108,13 +1105,13 @@ namespace TFTPUtil
 			if(Timeout != 1)
 			{
 			
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("i")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("m")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("e")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("o")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("u")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
+				Buffer.Add(Convert.ToByte('t'));
+				Buffer.Add(Convert.ToByte('i'));
+				Buffer.Add(Convert.ToByte('m'));
+				Buffer.Add(Convert.ToByte('e'));
+				Buffer.Add(Convert.ToByte('o'));
+				Buffer.Add(Convert.ToByte('u'));
+				Buffer.Add(Convert.ToByte('t'));
 				Buffer.Add(Convert.ToByte(0));
 				string ascTimeout = Timeout.ToString();
 
@@ -1157,20 +1154,20 @@ namespace TFTPUtil
 					Buffer.Add(b);
 				}
 				Buffer.Add(Convert.ToByte(0));	//terminate filename with 0
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("o")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("c")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("e")));
-				Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
+				Buffer.Add(Convert.ToByte('o'));
+				Buffer.Add(Convert.ToByte('c'));
+				Buffer.Add(Convert.ToByte('t'));
+				Buffer.Add(Convert.ToByte('e'));
+				Buffer.Add(Convert.ToByte('t'));
 				Buffer.Add(Convert.ToByte(0));
 				if(Filesize == true)
 				{
 				
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("s")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("i")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("z")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("e")));
+					Buffer.Add(Convert.ToByte('t'));
+					Buffer.Add(Convert.ToByte('s'));
+					Buffer.Add(Convert.ToByte('i'));
+					Buffer.Add(Convert.ToByte('z'));
+					Buffer.Add(Convert.ToByte('e'));
 					Buffer.Add(Convert.ToByte(0));
 					string ascSize = UploadFileInfo.Length.ToString();
 
@@ -1183,13 +1180,13 @@ namespace TFTPUtil
 				if(TransferSize != TFTPServerProcess.DefaultBlockSize)
 				{
 				
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("b")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("l")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("k")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("s")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("i")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("z")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("e")));
+					Buffer.Add(Convert.ToByte('b'));
+					Buffer.Add(Convert.ToByte('l'));
+					Buffer.Add(Convert.ToByte('k'));
+					Buffer.Add(Convert.ToByte('s'));
+					Buffer.Add(Convert.ToByte('i'));
+					Buffer.Add(Convert.ToByte('z'));
+					Buffer.Add(Convert.ToByte('e'));
 					Buffer.Add(Convert.ToByte(0));
 					string ascSize = TransferSize.ToString();
 
@@ -1202,13 +1199,13 @@ namespace TFTPUtil
 				if(Timeout != 1)
 				{
 			
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("i")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("m")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("e")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("o")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("u")));
-					Buffer.Add(Convert.ToByte(System.Convert.ToChar("t")));
+					Buffer.Add(Convert.ToByte('t'));
+					Buffer.Add(Convert.ToByte('i'));
+					Buffer.Add(Convert.ToByte('m'));
+					Buffer.Add(Convert.ToByte('e'));
+					Buffer.Add(Convert.ToByte('o'));
+					Buffer.Add(Convert.ToByte('u'));
+					Buffer.Add(Convert.ToByte('t'));
 					Buffer.Add(Convert.ToByte(0));
 					string ascTimeout = Timeout.ToString();
 
@@ -1224,7 +1221,7 @@ namespace TFTPUtil
 				this.Send(RemoteEndPoint, (byte[])Buffer.ToArray(typeof(byte)));
 				return;
 			}
-			this.AddMsg(NSpring.Logging.Level.Info, "File " + Filename.ToString() + " does not exist.");
+			this.AddMsg(NSpring.Logging.Level.Info, "File " + Filename + " does not exist.");
 		}
 		private void AddMsg(NSpring.Logging.Level level, string text) 
 		{
